@@ -48,7 +48,7 @@ public static class AppTheme
     {
         Text = text, Foreground = Texto, FontSize = 15.5, FontWeight = FontWeight.Bold
     };
-    public static TextBlock Texto13(string text, IBrush? color = null) => new()
+    public static TextBlock Texto13(string text = "", IBrush? color = null) => new()
     {
         Text = text, Foreground = color ?? Texto, FontSize = 13.5
     };
@@ -56,7 +56,7 @@ public static class AppTheme
     {
         Text = text, Foreground = color ?? Texto, FontSize = 13.5, FontWeight = FontWeight.SemiBold
     };
-    public static TextBlock Nota(string text, IBrush? color = null) => new()
+    public static TextBlock Nota(string text = "", IBrush? color = null) => new()
     {
         Text = text, Foreground = color ?? Gris, FontSize = 11.5, TextWrapping = TextWrapping.Wrap
     };

@@ -123,7 +123,7 @@ public sealed class Sidebar : UserControl
         return btn;
     }
 
-    public void Select(Section section, bool animate = true)
+    public void Select(Section section, bool animate = true, bool raise = true)
     {
         _current = section;
         int idx = Array.FindIndex(Items, i => i.S == section);
@@ -143,7 +143,7 @@ public sealed class Sidebar : UserControl
         }
         else Canvas.SetTop(_pill, top);
 
-        SectionChanged?.Invoke(section);
+        if (raise) SectionChanged?.Invoke(section);
     }
 
     public void SetBadge(Section section, bool show)

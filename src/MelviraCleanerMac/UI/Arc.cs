@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ObraNia.UI;
 

@@ -96,7 +96,7 @@ public sealed class LargeFilesView : UserControl
         container.Child = grid;
         trash.Click += async (_, _) =>
         {
-            var ok = await Confirm.AskAsync(VisualExtensions.GetVisualRoot(container) as Window,
+            var ok = await Confirm.AskAsync(Avalonia.VisualTree.VisualExtensions.GetVisualRoot(container) as Window,
                 "¿Mover a la Papelera?", "\"" + Path.GetFileName(path) + "\" se puede recuperar desde la Papelera.", "Mover a la Papelera");
             if (!ok) return;
             trash.IsEnabled = finder.IsEnabled = false;
