@@ -215,8 +215,13 @@ public sealed class MainWindow : Window
         {
             _ = Task.Run(async () =>
             {
-                if (await Updates.NewerVersionAsync() is null) return;
-                await Dispatcher.UIThread.InvokeAsync(() => { });
+                if (await Updates.NewerVersionAsync() is not { } version) return;
+                await Dispatcher.UIThread.InvokeAsync(async () =>
+                {
+                    if (await Confirm.AskAsync(this, $"¿Descargar la versión {version}?",
+                            "Hay una versión nueva de MELVIRA Cleaner.", "Descargar"))
+                        Updates.Open("https://descargas.example/descargas/Cleaner-Mac.zip");
+                });
             });
         }
     }

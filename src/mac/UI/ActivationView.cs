@@ -143,13 +143,14 @@ public sealed class ActivationView : UserControl
             .Where(char.IsLetterOrDigit).ToArray());
         var parts = new System.Collections.Generic.List<string>();
         int i = 0;
-        if (raw.StartsWith("PRILETRO")) { parts.Add("PRILETRO"); i = 4; }
+        if (raw.StartsWith("PRILETRO")) { parts.Add("PRILETRO"); i = 8; }
         for (; i < raw.Length; i += 5) parts.Add(raw.Substring(i, Math.Min(5, raw.Length - i)));
         string formatted = string.Join("-", parts);
         if (formatted == _keyBox.Text) return;
         int caret = _keyBox.CaretIndex;
+        bool atEnd = caret >= (_keyBox.Text ?? "").Length; // escribiendo al final, el cursor sigue al final
         _keyBox.Text = formatted;
-        _keyBox.CaretIndex = Math.Min(formatted.Length, caret);
+        _keyBox.CaretIndex = atEnd ? formatted.Length : Math.Min(formatted.Length, caret);
     }
 
     private static Control Advantage(string icon, string title, string note)
