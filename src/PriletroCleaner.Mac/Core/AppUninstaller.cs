@@ -88,7 +88,7 @@ public static class AppUninstaller
         {
             // Strict: entry name contains the full bundle id (or app name as loose fallback).
             if (bundleId is not null &&
-                Path.GetFileNameWithoutExtension(entryName).ToLowerInvariant().Contains(bundleId)) return true;
+                Path.GetFileName(entryName).ToLowerInvariant().Contains(bundleId)) return true;
             var n = Normalize(Path.GetFileNameWithoutExtension(entryName));
             return simpleName.Length > 3 && n.Contains(simpleName);
         }
@@ -97,7 +97,7 @@ public static class AppUninstaller
         {
             // Looser: also match the bare app name, but only inside data roots.
             if (bundleId is not null &&
-                Path.GetFileNameWithoutExtension(entryName).ToLowerInvariant().Contains(bundleId)) return true;
+                Path.GetFileName(entryName).ToLowerInvariant().Contains(bundleId)) return true;
             var n = Normalize(Path.GetFileNameWithoutExtension(entryName));
             return n.Length >= 4 && (n.Contains(simpleName) || (simpleName.Length > 3 && simpleName.Contains(n)));
         }

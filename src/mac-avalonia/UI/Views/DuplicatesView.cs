@@ -60,6 +60,7 @@ public sealed class DuplicatesView : UserControl
                 foreach (var g in groups)
                     _groups.Children.Add(GroupCard(g));
                 _goBtn.IsVisible = true;
+                UpdateGoLabel();
             });
         });
     }
