@@ -33,7 +33,7 @@ public class AccountTests
     [AvaloniaFact]
     public async Task Settings_SwitchesAreSavedAtOnceAndHonouredAtTheNextStart()
     {
-        NewHome();
+        var folder = NewHome();  // no ~/.config yet, as in a new Mac home
         var removed = false;
         var view = new SettingsView(AppSettings.Load()) { OnRemoveKey = () => removed = true };
         var window = Show(view);
@@ -41,6 +41,7 @@ public class AccountTests
 
         switches[1].IsChecked = false;  // Analizar al abrir
         switches[2].IsChecked = true;   // Papelera marcada por defecto
+        Assert.True(File.Exists(Path.Combine(folder, ".config", "MELVIRA", "settings.json")));
 
         var saved = AppSettings.Load();
         Assert.True(saved.CheckUpdatesOnOpen);

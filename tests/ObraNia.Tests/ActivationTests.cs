@@ -10,6 +10,7 @@ public class ActivationTests
         var window = new MainWindow();
         window.Show();
         await Until(() => window.Content is ActivationView);
+        Assert.NotNull(window.Icon);
         return (window, (ActivationView)window.Content!);
     }
 

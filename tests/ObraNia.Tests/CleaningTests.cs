@@ -24,6 +24,7 @@ public class CleaningTests
         var home = HomeWithEveryCategory();
         var view = new HomeView("Ana", new AppSettings());
         var window = Show(view);
+        Assert.Single(All<Image>(view));  // the hero
 
         Click(ButtonOf(view, "Analizar"));
         await Until(() => Texts(view).Contains("Puedes liberar unos 6 MB.")); // the Papelera starts unchecked

@@ -56,7 +56,7 @@ W2SkyUDQ5I9IaxK+dMfRrTVVuOddyfAagtNLW7sAzzpC7TibF1cLcybdRg==
     public LicenseClient(string? checkUrl = null)
     {
         _checkUrl = checkUrl ?? Environment.GetEnvironmentVariable("MELVIRA_LICENSE_URL") ?? DefaultCheckUrl;
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MELVIRA");
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MELVIRA");
         Directory.CreateDirectory(folder);
         _storePath = Path.Combine(folder, "license.json");
     }

@@ -17,7 +17,7 @@ public sealed class AppSettings
         get
         {
             var dir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 "MELVIRA");
             Directory.CreateDirectory(dir);
             return Path.Combine(dir, "settings.json");
