@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 
 /// <summary>Paleta y tokens extraídos de target/*.jsx (dark mode default).</summary>
@@ -122,17 +123,20 @@ public static class AppTheme
         {
             int delay = i++ * 40;
             c.Opacity = 0;
-            c.RenderTransform = new TranslateTransform(0, 6);
+            c.RenderTransform = TransformOperations.Parse("translateY(6px)");
             c.Transitions =
             [
                 new DoubleTransition { Property = Visual.OpacityProperty,
+                    Duration = TimeSpan.FromMilliseconds(260), Easing = SalidaFuerte,
+                    Delay = TimeSpan.FromMilliseconds(delay) },
+                new TransformOperationsTransition { Property = Visual.RenderTransformProperty,
                     Duration = TimeSpan.FromMilliseconds(260), Easing = SalidaFuerte,
                     Delay = TimeSpan.FromMilliseconds(delay) },
             ];
             Dispatcher.UIThread.Post(() =>
             {
                 c.Opacity = 1;
-                c.RenderTransform = new TranslateTransform(0, 0);
+                c.RenderTransform = TransformOperations.Parse("translateY(0px)");
             }, DispatcherPriority.Loaded);
         }
     }

@@ -128,11 +128,11 @@ public sealed class Sidebar : UserControl
         _current = section;
         int idx = Array.FindIndex(Items, i => i.S == section);
         double top;
-        if (idx >= 0) top = idx * 42;
+        if (idx >= 0) top = idx * 44;
         else
         {
             int idx2 = Array.FindIndex(ItemsBottom, i => i.S == section);
-            top = Items.Length * 42 + 10 + 1 + idx2 * 42; // 10 margen + 1 divider
+            top = Items.Length * 44 + 10 + 1 + 10 + 2 + idx2 * 44; // 10 margen + 1 divider + 10 margen + 2 espacio
         }
         if (!animate)
         {

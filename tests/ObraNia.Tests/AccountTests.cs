@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls.Primitives;
 
 namespace ObraNia.Tests;
@@ -61,13 +62,15 @@ public class AccountTests
         var sidebar = new Sidebar();
         Show(sidebar);
         var pill = All<Border>(sidebar).First(b => b.Background == AppTheme.Azul);
+        var rows = All<Button>(sidebar).ToList();
+        double RowTop(int row) => rows[row].TranslatePoint(default, (Visual)pill.Parent!)!.Value.Y;
         var raised = new List<Section>();
         sidebar.SectionChanged = raised.Add;
 
-        Click(All<Button>(sidebar).ElementAt(1));  // Limpieza
-        Assert.Equal(42, pill.GetBaseValue(Canvas.TopProperty).Value); // the slide ends there
+        Click(rows[1]);  // Limpieza
+        Assert.Equal(RowTop(1), pill.GetBaseValue(Canvas.TopProperty).Value); // the slide ends on its row
         sidebar.Select(Section.Settings, raise: false);
-        Assert.Equal(6 * 42 + 11 + 42, pill.GetBaseValue(Canvas.TopProperty).Value);
+        Assert.Equal(RowTop(7), pill.GetBaseValue(Canvas.TopProperty).Value);
         sidebar.Select(Section.Duplicates, raise: true);
 
         Assert.Equal([Section.Cleaning, Section.Duplicates], raised);

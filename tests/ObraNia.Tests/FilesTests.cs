@@ -36,6 +36,7 @@ public class FilesTests
     public async Task Uninstaller_MovesTheAppAndItsLeftoversToThePapelera()
     {
         var home = HomeWithFoo();
+        var other = MakeFile(home, "Library/Application Support/Other/football.db", 1024); // not Foo's
         var view = new UninstallerView();
         var window = Show(view);
 
@@ -48,6 +49,7 @@ public class FilesTests
         Assert.True(File.Exists(Path.Combine(home, ".Trash/com.example.foo/cache.db")));
         Assert.True(File.Exists(Path.Combine(home, ".Trash/com.example.foo.plist")));
         Assert.False(Directory.Exists(Path.Combine(home, "Applications/Foo.app")));
+        Assert.True(File.Exists(other));
     }
 
     [AvaloniaFact]

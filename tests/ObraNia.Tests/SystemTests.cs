@@ -5,19 +5,22 @@ public class SystemTests
     private static TextBlock Titled(Control root, string text) => All<TextBlock>(root).First(t => t.Text == text);
 
     [AvaloniaFact]
-    public async Task Home_ShowsRamAndBattery_AndFreeRamRunsPurgeThenRefreshes()
+    public async Task Home_ShowsRamAndBattery_AndFreeRamRunsPurgeAsAdministratorThenRefreshes()
     {
         NewHome();
         var free = Path.Combine(Bin, "free-pages");
         File.WriteAllText(free, "1024");
         Command("vm_stat", $"echo 'Mach Virtual Memory Statistics: (page size of 16384 bytes)'\necho \"Pages free:    $(cat '{free}').\"\necho 'Pages active:  9999.'");
         Command("system_profiler", "printf '      Charge Information:\\n          State of Charge (%%): 87\\n      Health Information:\\n          Cycle Count: 321\\n          Condition: Normal\\n'");
-        Command("purge", $"echo 2048 > '{free}'");
+        Command("osascript", "exit 1"); // the administrator password is refused
         var total = MacCleaner.Format(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes);
         var view = new HomeView("Ana", new AppSettings()) { OnFreeRam = () => Task.Run(Performance.FreeInactiveMemory) };
         Show(view);
 
         await Until(() => Texts(view).Contains($"RAM libre: 16 MB de {total}\nBatería: 87% · Normal (321 ciclos)"));
+        Press(Titled(view, "Liberar RAM inactiva"));
+        await Until(() => Texts(view).Contains("No se pudo liberar: requiere permiso de administrador"));
+        Command("osascript", $"[ \"$2\" = 'do shell script \"purge\" with administrator privileges' ] && echo 2048 > '{free}'");
         Press(Titled(view, "Liberar RAM inactiva"));
         Assert.Contains("Liberando…", Texts(view));
         await Until(() => Texts(view).Contains($"RAM libre: 32 MB de {total}"));
@@ -30,7 +33,7 @@ public class SystemTests
         Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory().FullName);
         try
         {
-            Performance.FreeInactiveMemory();
+            Assert.False(Performance.FreeInactiveMemory());
             Assert.Equal(0, Performance.GetMemoryInfo().FreeBytes);
             Assert.Equal(new BatteryInfo(0, "—", 0), Performance.GetBatteryInfo());
         }

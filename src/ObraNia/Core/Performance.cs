@@ -33,7 +33,17 @@ public static class Performance
             int.TryParse(Value("Cycle Count"), out var cycles) ? cycles : 0);
     }
 
-    public static void FreeInactiveMemory() => Run("purge", "");
+    /// <summary>purge necesita permisos de administrador: macOS los pide con osascript. False si no se liberó.</summary>
+    public static bool FreeInactiveMemory()
+    {
+        try
+        {
+            using var p = Process.Start("osascript", ["-e", "do shell script \"purge\" with administrator privileges"]);
+            p.WaitForExit();
+            return p.ExitCode == 0;
+        }
+        catch (System.ComponentModel.Win32Exception) { return false; }
+    }
 
     // Como Motion.ReadReduceMotion: si el comando no existe, no hay salida.
     private static string Run(string command, string arguments)

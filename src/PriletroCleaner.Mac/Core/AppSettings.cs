@@ -43,7 +43,7 @@ public sealed class AppSettings
         {
             File.WriteAllText(StorePath, JsonSerializer.Serialize(this));
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Non-critical.
         }

@@ -99,7 +99,7 @@ public static class AppUninstaller
             if (bundleId is not null &&
                 Path.GetFileName(entryName).ToLowerInvariant().Contains(bundleId)) return true;
             var n = Normalize(Path.GetFileNameWithoutExtension(entryName));
-            return n.Length >= 4 && (n.Contains(simpleName) || (simpleName.Length > 3 && simpleName.Contains(n)));
+            return n.Length >= 4 && simpleName.Length > 3 && (n.Contains(simpleName) || simpleName.Contains(n));
         }
 
         var found = new System.Collections.Generic.List<LeftoverItem>();

@@ -21,7 +21,7 @@ public sealed class HomeView : UserControl
     private readonly TextBlock _qaUpdateTitle, _ramInfo, _sysInfo;
 
     public Action? GoToLicense, GoToLargeFiles, GoToDuplicates, GoToUninstaller;   // que App cambie de pestaña
-    public Func<Task>? OnFreeRam;                                // que App libere RAM
+    public Func<Task<bool>>? OnFreeRam;                          // que App libere RAM; false si no pudo
     public Func<Task<string?>>? OnCheckUpdate;                   // que App busque actualización y devuelva la versión nueva
 
     /// <summary>Se llama antes de empezar a borrar. Si devuelve false, no se borra nada.</summary>
@@ -205,7 +205,7 @@ public sealed class HomeView : UserControl
         {
             if (OnFreeRam is null) return;
             qaRamSub.Text = "Liberando…";
-            await OnFreeRam();
+            if (!await OnFreeRam()) { qaRamSub.Text = "No se pudo liberar: requiere permiso de administrador"; return; }
             RefreshSystemInfo();
         };
         var qaKey = QuickAction("key", "Cambiar key", "Ver tu licencia", out _);

@@ -69,7 +69,7 @@ public sealed class LargeFilesView : UserControl
         finder.FontSize = 12;
         finder.Click += (_, _) =>
         {
-            try { System.Diagnostics.Process.Start("open", ["-R", path]); }
+            try { System.Diagnostics.Process.Start("open", ["-R", path]).Dispose(); }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException) { /* best-effort */ }
         };
         var trash = AppTheme.BotonSecundario("Papelera", width: 80);
@@ -105,7 +105,7 @@ public sealed class LargeFilesView : UserControl
                 container.Opacity = 0.55;
                 trash.Content = "✓ Movido";
             }
-            else { trash.Content = "Error"; trash.IsEnabled = true; }
+            else { trash.Content = "Error"; trash.IsEnabled = finder.IsEnabled = true; }
         };
         return container;
     }
