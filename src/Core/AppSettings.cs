@@ -9,7 +9,7 @@ public sealed class AppSettings
     public bool TrashCheckedByDefault { get; set; }
     public bool CheckUpdatesOnOpen { get; set; } = true;
 
-    /// <summary>Usage breakdown (Storage tab) when opening this section; not on launch (tree / disk).</summary>
+    /// <summary>Analyze the cleaning categories on Inicio as soon as the main window opens.</summary>
     public bool AnalyzeOnOpen { get; set; } = true;
 
     private static string StorePath

@@ -12,7 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 
-/// <summary>Paleta y tokens extraídos de target/*.jsx (dark mode default).</summary>
+/// <summary>Paleta y tokens del diseño (dark mode default).</summary>
 public static class AppTheme
 {
     public static IBrush B(string hex) => new SolidColorBrush(Color.Parse(hex));

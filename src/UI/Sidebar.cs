@@ -10,7 +10,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
-/// <summary>Sidebar navy con índice animado. Pill A apunta al activo y se desliza.</summary>
+/// <summary>Sidebar navy con índice animado. La píldora apunta al activo y se desliza.</summary>
 public sealed class Sidebar : UserControl
 {
     private const double RowHeight = 40;
@@ -23,7 +23,7 @@ public sealed class Sidebar : UserControl
     private Section _current;
     public Action<Section>? SectionChanged;
 
-    // Orden real de target/card-a.jsx: Inicio, Limpieza, Apps, Archivos
+    // Orden de la barra: Inicio, Limpieza, Apps, Archivos
     // grandes, Duplicados, Desinstalador | Licencia, Configuración.
     private static readonly (Section S, string Icon, string Label)[] Items =
     {
