@@ -76,7 +76,7 @@ public static class AppTheme
 
     public static Button BotonPrincipal(string text, double? width = null)
     {
-        var b = new Button
+        return new Button
         {
             Content = text, Height = 34, Width = width ?? double.NaN,
             Background = Azul, Foreground = Brushes.White,
@@ -87,12 +87,11 @@ public static class AppTheme
             Padding = new Thickness(16, 0),
             Cursor = new Cursor(StandardCursorType.Hand),
         };
-        return b;
     }
 
     public static Button BotonSecundario(string text, double? width = null)
     {
-        var b = new Button
+        return new Button
         {
             Content = text, Height = 34, Width = width ?? double.NaN,
             Background = Tarjeta2, Foreground = Texto,
@@ -104,7 +103,6 @@ public static class AppTheme
             Padding = new Thickness(14, 0),
             Cursor = new Cursor(StandardCursorType.Hand),
         };
-        return b;
     }
 
     public static Border AccesoRapido(Control content) => new()

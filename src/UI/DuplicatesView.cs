@@ -79,7 +79,7 @@ public sealed class DuplicatesView : UserControl
                 IsChecked = !keeper,
                 Tag = path,
                 Content = keeper
-                    ? (Control)new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
+                    ? new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
                         Children = { AppTheme.Texto13(path, AppTheme.Gris), Pill("Se conserva", AppTheme.Verde) } }
                     : AppTheme.Texto13(path),
             };
@@ -93,7 +93,7 @@ public sealed class DuplicatesView : UserControl
 
     private static Control Pill(string text, IBrush color)
     {
-        var b = new Border
+        return new Border
         {
             Background = color,
             CornerRadius = new Avalonia.CornerRadius(999),
@@ -103,7 +103,6 @@ public sealed class DuplicatesView : UserControl
                 Text = text, FontSize = 10.5, FontWeight = FontWeight.Bold, Foreground = Brushes.Black,
             },
         };
-        return b;
     }
 
     private void UpdateGoLabel()

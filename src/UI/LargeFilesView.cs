@@ -83,20 +83,20 @@ public sealed class LargeFilesView : UserControl
         };
         grid.Children.Add(new StackPanel { Children = { name, folder } });
         var sizeCell = new Panel { Children = { sizeText }, VerticalAlignment = VerticalAlignment.Center };
-        Avalonia.Controls.Grid.SetColumn(sizeCell, 2);
+        Grid.SetColumn(sizeCell, 2);
         grid.Children.Add(sizeCell);
         var dateCell = new Panel { Children = { date }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0) };
-        Avalonia.Controls.Grid.SetColumn(dateCell, 3);
+        Grid.SetColumn(dateCell, 3);
         grid.Children.Add(dateCell);
-        Avalonia.Controls.Grid.SetColumn(finder, 4);
+        Grid.SetColumn(finder, 4);
         finder.Margin = new Thickness(0, 0, 8, 0);
         grid.Children.Add(finder);
-        Avalonia.Controls.Grid.SetColumn(trash, 5);
+        Grid.SetColumn(trash, 5);
         grid.Children.Add(trash);
         container.Child = grid;
         trash.Click += async (_, _) =>
         {
-            var ok = await Confirm.AskAsync(Avalonia.VisualTree.VisualExtensions.GetVisualRoot(container) as Window,
+            var ok = await Confirm.AskAsync(container.GetVisualRoot() as Window,
                 "¿Mover a la Papelera?", "\"" + Path.GetFileName(path) + "\" se puede recuperar desde la Papelera.", "Mover a la Papelera");
             if (!ok) return;
             trash.IsEnabled = finder.IsEnabled = false;
