@@ -24,15 +24,15 @@ public sealed class Arc : Path
 
     private void Redraw()
     {
-        double cx = Width > 0 ? Width : 150, cy = Height > 0 ? Height : 150;
-        double r = Math.Min(cx, cy) / 2 - StrokeThickness / 2;
-        double pcx = cx / 2, pcy = cy / 2;
+        double width = Width > 0 ? Width : 150, height = Height > 0 ? Height : 150;
+        double r = Math.Min(width, height) / 2 - StrokeThickness / 2;
+        double cx = width / 2, cy = height / 2;
 
         if (_sweep <= 0.01) { Data = null; return; }
 
         double a1 = StartAngle * Math.PI / 180.0, a2 = (StartAngle + _sweep) * Math.PI / 180.0;
-        var p1 = new Point(pcx + r * Math.Cos(a1), pcy + r * Math.Sin(a1));
-        var p2 = new Point(pcx + r * Math.Cos(a2), pcy + r * Math.Sin(a2));
+        var p1 = new Point(cx + r * Math.Cos(a1), cy + r * Math.Sin(a1));
+        var p2 = new Point(cx + r * Math.Cos(a2), cy + r * Math.Sin(a2));
         bool large = _sweep > 180;
 
         var fig = new PathFigure { StartPoint = p1, IsClosed = false };
